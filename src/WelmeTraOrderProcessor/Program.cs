@@ -36,6 +36,8 @@ namespace WelmeTra
                 Directory.CreateDirectory(config.ProcessingOrdersFolder);
                 Directory.CreateDirectory(config.SuccessfulOrdersFolder);
                 Directory.CreateDirectory(config.FailedOrdersFolder);
+                Directory.CreateDirectory(config.SuccessfulCustomFieldsFolder);
+                Directory.CreateDirectory(config.FailedCustomFieldsFolder);
 
                 // Pick up all new .xml order files
                 var xmlFiles = Directory.GetFiles(config.OrderFilesFolder, "*.xml");

@@ -71,6 +71,21 @@ namespace WelmeTra.Tests
         }
 
         [Fact]
+        public void PostsCustomFieldsOfImportedOrder()
+        {
+            DropOrder("route.xml", "0000001", "<CustomField-Route>R1</CustomField-Route>");
+            DropOrder("noCustomer.xml", null, "<CustomField-Route>R2</CustomField-Route>");
+
+            RunProgram();
+
+            Assert.True(File.Exists(OrdersPath("SuccessfulOrderImports/route.xml")));
+            Assert.Equal("0", XDocument.Load(OrdersPath("SuccessfulSqlImports/route.xmlResults.txt")).Root.Element("RecordsInvalid").Value);
+            Assert.True(File.Exists(OrdersPath("FailedOrderImports/noCustomer.xml")));
+            Assert.False(File.Exists(OrdersPath("SuccessfulSqlImports/noCustomer.xmlResults.txt")));
+            Assert.Contains("Custom fields successfully submitted.", File.ReadAllText(LogPath));
+        }
+
+        [Fact]
         public void RefusesToRunWithArguments()
         {
             DropOrder("good1.xml", "0000001");
