@@ -104,36 +104,47 @@ namespace WelmeTra
             var orderXml = File.ReadAllText(filePath);
 
             var client = new SYSPROWCFServicesPrimitiveClient(config.BaseAddress, SYSPROWCFBinding.Soap11);
-            string userId;
+            string userId = null;
             string resultsXml;
 
-            userId = client.Logon(config.OperatorName, config.OperatorPassword, config.CompanyKey, config.CompanyPassword);
-
-            Log("\nOrder XML being submitted: \n " + orderXml);
-
-            resultsXml = client.TransactionPost(userId, config.BusinessObject, config.Parameters, orderXml);
-            var resultDoc = XDocument.Parse(resultsXml);
-
-            Log(string.Format("\nResult XML received back from Syspro after POST: \n {0}", resultDoc));
-
-            bool success = EvaluateOrderSuccess(orderXml, resultDoc, client.ThrowExceptions);
-
-            if (success)
+            try
             {
-                Log("Order creation successful - moving the order to the successful import folder.");
-                MoveFileWithLog(filePath, Path.Combine(config.SuccessfulOrdersFolder, fileName));
-                File.WriteAllText(Path.Combine(config.SuccessfulOrdersFolder, fileName + "Results.txt"), resultsXml);
+                userId = client.Logon(config.OperatorName, config.OperatorPassword, config.CompanyKey, config.CompanyPassword);
 
-                if (orderXml.Contains("CustomField-"))
+                Log("\nOrder XML being submitted: \n " + orderXml);
+
+                resultsXml = client.TransactionPost(userId, config.BusinessObject, config.Parameters, orderXml);
+                var resultDoc = XDocument.Parse(resultsXml);
+
+                Log(string.Format("\nResult XML received back from Syspro after POST: \n {0}", resultDoc));
+
+                bool success = EvaluateOrderSuccess(orderXml, resultDoc, client.ThrowExceptions);
+
+                if (success)
                 {
-                    TryPostCustomFields(orderXml, resultDoc, client, userId, fileName, config);
+                    Log("Order creation successful - moving the order to the successful import folder.");
+                    MoveFileWithLog(filePath, Path.Combine(config.SuccessfulOrdersFolder, fileName));
+                    File.WriteAllText(Path.Combine(config.SuccessfulOrdersFolder, fileName + "Results.txt"), resultsXml);
+
+                    if (orderXml.Contains("CustomField-"))
+                    {
+                        TryPostCustomFields(orderXml, resultDoc, client, userId, fileName, config);
+                    }
+                }
+                else
+                {
+                    Log("Order creation failed - moving the order to the failed import folder.");
+                    MoveFileWithLog(filePath, Path.Combine(config.FailedOrdersFolder, fileName));
+                    File.WriteAllText(Path.Combine(config.FailedOrdersFolder, fileName + "Error.txt"), resultsXml);
                 }
             }
-            else
+            finally
             {
-                Log("Order creation failed - moving the order to the failed import folder.");
-                MoveFileWithLog(filePath, Path.Combine(config.FailedOrdersFolder, fileName));
-                File.WriteAllText(Path.Combine(config.FailedOrdersFolder, fileName + "Error.txt"), resultsXml);
+                if (userId != null)
+                {
+                    client.Logoff(userId);
+                }
+                client.Close();
             }
         }
 
@@ -144,11 +155,10 @@ namespace WelmeTra
                 var sOnum = resultXml.Descendants("SalesOrder").FirstOrDefault()?.Value;
                 return !string.IsNullOrEmpty(sOnum);
             }
-            else if (throwExceptions)
+            else
             {
                 return !resultXml.ToString().Contains("Error");
             }
-            return true;
         }
 
         private static void TryPostCustomFields(string orderXml, XDocument resultXml, SYSPROWCFServicesPrimitiveClient client, string userID, string fileName, SysproConfig config)

@@ -1,5 +1,5 @@
 // Stands in for SYSPRO's WCF client library and the SYSPRO server behind it, in process:
-// it logs on and posts the sales order import (SORTOI) and custom form (COMTFM) business objects.
+// it logs on and off, and posts the sales order import (SORTOI) and custom form (COMTFM) business objects.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,21 +16,39 @@ namespace SYSPROWCFServicesClientLibrary40
     {
         // Shared by every client in the process, as the server's data would be
         private static readonly HashSet<string> SalesOrders = new HashSet<string>();
+        private static readonly HashSet<string> Sessions = new HashSet<string>();
         private static int lastSalesOrder;
 
         public SYSPROWCFServicesPrimitiveClient(string baseAddress, SYSPROWCFBinding binding)
         {
         }
 
-        public bool ThrowExceptions { get; set; } = true;
+        // Errors of a business object come back in its results, not as exceptions
+        public bool ThrowExceptions { get; set; }
 
         public string Logon(string operatorName, string operatorPassword, string companyKey, string companyPassword)
         {
-            return Guid.NewGuid().ToString("N");
+            var userId = Guid.NewGuid().ToString("N");
+            Sessions.Add(userId);
+            return userId;
+        }
+
+        public void Logoff(string userId)
+        {
+            Sessions.Remove(userId);
+        }
+
+        // Nothing to release: the stand-in has no connection
+        public void Close()
+        {
         }
 
         public string TransactionPost(string userId, string businessObject, string parameters, string xmlIn)
         {
+            if (!Sessions.Contains(userId))
+            {
+                throw new InvalidOperationException("User " + userId + " is not logged on.");
+            }
             var doc = XDocument.Parse(xmlIn);
             if (businessObject == "SORTOI")
             {
